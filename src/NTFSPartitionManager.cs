@@ -162,10 +162,9 @@ namespace PrinoVex.Recovery.NTFSPartition
                                                  + partition["DeviceID"]
                                                  + "'} WHERE AssocClass = Win32_LogicalDiskToPartition").Get())
                         {
-                            // Keyed by model, so two sticks of the same model, or a stick with two
-                            // lettered volumes, make Add throw; the catch then stops enumeration
-                            // for all remaining drives.
-                            letter_map.Add(drive["Model"].ToString(), logical["Name"].ToString());
+                            // Keyed by model, so of two sticks of the same model, or a stick with
+                            // two lettered volumes, the last letter found is kept.
+                            letter_map[drive["Model"].ToString()] = logical["Name"].ToString();
                         }
                     }
 
@@ -316,11 +315,11 @@ namespace PrinoVex.Recovery.NTFSPartition
 
                                     if (part.by_PartitionType != 0X0)
                                     {
+                                        // Reset for every entry, so after the loop it holds either
+                                        // the matched letter or "USB Drive".
+                                        namefoundviaregistry = "USB Drive";
                                         foreach (string str in driveletter.Keys)
                                         {
-                                            // Reset for every registry key, so after the loop it
-                                            // holds either the matched letter or "USB Drive".
-                                            namefoundviaregistry = "USB Drive";
                                             if (str.StartsWith("\\Dos"))
                                             {
                                                 byte[] regletter = (byte[])driveletter[str];
@@ -404,9 +403,8 @@ namespace PrinoVex.Recovery.NTFSPartition
 
                 }
 
-                // Checks the loop index, not count_s1; the guard only skips drives whose handle
-                // never opened.
-                if (count < 50 && PhysicalDriveNumber[count_s1] != null)
+                // Skips drives whose handle never opened and numbers past the 50 slots.
+                if (count_s1 < 50 && PhysicalDriveNumber[count_s1] != null)
                     MapDriveNametoNoPartiton.Add(PhysicalDriveNumber[count_s1].ToLower(), (HardDrivePartitionNumber - 1).ToString());
 
                 NTFSPartitionManager.CloseHandle(Drive);
