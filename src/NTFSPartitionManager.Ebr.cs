@@ -32,11 +32,12 @@ namespace PrinoVex.Recovery.NTFSPartition
                 }
             }
 
-            // The first entry is the logical partition, its start relative to this record.
+            // The first entry is the logical partition, its start relative to this record; type 7
+            // is listed only for an NTFS volume.
             PARTITIONENTRY part = l_PartitionTable.partition[0];
             ulong SectorOffset = l_ulEbrStart + Convert.ToUInt64(part.dwd_PartitionOffest) * 512;
             ulong TotalSector = Convert.ToUInt64(part.dwd_PartitionSize) * 512;
-            if (part.by_PartitionType == 7 || part.by_PartitionType == 0x0B || part.by_PartitionType == 0x0C)
+            if ((part.by_PartitionType == 7 && IsNtfsVolume(Drive, SectorOffset)) || part.by_PartitionType == 0x0B || part.by_PartitionType == 0x0C)
             {
                 // Matched in MountedDevices as the primary entries are: disk signature, 0x00, then
                 // the doubled sector offset.

@@ -120,6 +120,22 @@ namespace PrinoVex.Recovery.NTFSPartition
             {
                 m_objLogFile.Error("NTFSPartitionManager -> readRegistry() : " + ex.Message);
             }
+            TheRegistry.Close();
+        }
+        /// <summary>
+        /// Tells an NTFS volume from the others that share partition type 7, such as exFAT, by the
+        /// "NTFS    " OEM id of the boot sector at the given byte offset.
+        /// </summary>
+        unsafe bool IsNtfsVolume(IntPtr Drive, ulong l_ulOffset)
+        {
+            int BytesRead = 0;
+            byte[] bootsector = new byte[512];
+            fixed (byte* NewBootst = bootsector)
+            {
+                NTFSPartitionManager.SetFilePointerEx(Drive, (long)l_ulOffset, IntPtr.Zero, 0u);
+                NTFSPartitionManager.ReadFile(Drive, NewBootst, 512, &BytesRead, 0);
+            }
+            return Encoding.ASCII.GetString(bootsector, 3, 8) == "NTFS    ";
         }
         /// <summary>
         /// This function is used to determine the Partition Table of the drive;
@@ -186,6 +202,10 @@ namespace PrinoVex.Recovery.NTFSPartition
                 // slots, so a drive numbered 50 or above throws.
                 count_s1 = Convert.ToInt32(NoUsbDrive[count]);
                 m_Model = DeviceIDMapToModel[@"\\.\PHYSICALDRIVE" + count_s1].ToString();
+                // A disk with no lettered volume has no entry in letter_map; ":" gives it an empty
+                // letter once the colon is removed below.
+                if (letter_map[m_Model] == null)
+                    letter_map[m_Model] = ":";
 
                 // Opened for read and write with read sharing and OPEN_EXISTING; an invalid handle
                 // skips reading but the handle is still passed to CloseHandle below.
@@ -235,8 +255,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                                 TotalSectors = TotalSectors * 512;
 
                                 // A superfloppy has no partition table, so its letter comes from
-                                // the WMI model map; a model with no letter makes this throw out
-                                // of the method.
+                                // the WMI model map, empty for a model with no letter.
                                 label = letter_map[m_Model].ToString();
                                 // Drops the colon, so "E:" becomes "E".
                                 label = label.Remove(label.LastIndexOf(':'));
@@ -350,10 +369,11 @@ namespace PrinoVex.Recovery.NTFSPartition
                                                 }
                                             }
                                         }
-                                        // Type 7 is NTFS. Its stored offset is one sector before
+                                        // Type 7 is NTFS where its boot sector says so (exFAT
+                                        // shares the type). Its stored offset is one sector before
                                         // the partition start, while the FAT32 rows below store
                                         // the start itself.
-                                        if (part.by_PartitionType == 7)
+                                        if (part.by_PartitionType == 7 && IsNtfsVolume(Drive, SectorOffset))
                                         {
                                             // No registry match, so the WMI letter for the model
                                             // is used instead and the row is labelled as a plain

@@ -77,6 +77,8 @@ public class PartitionTests : IDisposable
         return sector;
     }
 
+    static readonly byte[] NtfsVolume = BootSector("\xEB\x52\x90NTFS    ", 0x28, 2097152), ExfatVolume = BootSector("\xEB\x76\x90EXFAT   ", 0x48, 2097152);
+
     // A sector with a partition table of (type, start, size) entries, and a disk signature.
     static byte[] Table(uint signature, params uint[][] entries)
     {
@@ -100,10 +102,11 @@ public class PartitionTests : IDisposable
     [Fact]
     public void NtfsDiskWithoutPartitionTableIsOneRowWithTheWmiLetter()
     {
-        Wmi(@"\\.\PHYSICALDRIVE1|USB|NTFS Stick|E:");
+        Wmi(@"\\.\PHYSICALDRIVE1|USB|NTFS Stick|E:", @"\\.\PHYSICALDRIVE2|USB|Unlettered Stick|");
         Disk(1, At(0, BootSector("\xEB\x52\x90NTFS    ", 0x28, 30000000)));
+        Disk(2, At(0, NtfsVolume));
 
-        Assert.Equal(new[] { "Disk 1|E|NTFS Partition|14|0|15360000511|NTFS Stick" }, Populate());
+        Assert.Equal(new[] { "Disk 1|E|NTFS Partition|14|0|15360000511|NTFS Stick", "Disk 2||NTFS Partition|1|0|1073742335|Unlettered Stick" }, Populate());
         Assert.Equal("1", manager.MapDriveNametoNoPartiton[@"\\.\physicaldrive1"]);
     }
 
@@ -121,7 +124,8 @@ public class PartitionTests : IDisposable
     public void MbrPrimariesTakeTheRegistryLetterWhereSignatureAndOffsetMatchElseTheWmiOne()
     {
         Wmi(@"\\.\PHYSICALDRIVE3|USB|Passport|G:,H:");
-        Disk(3, At(0, Table(0x12345678, new uint[] { 7, 2048, 4096000 }, new uint[] { 0, 0, 0 }, new uint[] { 0x0C, 4098048, 2048000 })));
+        Disk(3, At(0, Table(0x12345678, new uint[] { 7, 2048, 4096000 }, new uint[] { 0, 0, 0 }, new uint[] { 0x0C, 4098048, 2048000 }, new uint[] { 7, 6146048, 2048000 })),
+            At(2048 * 512, NtfsVolume), At(6146048L * 512, ExfatVolume));
         Mounted("G:", 0x12345678, 2048 * 512);
         Mounted("K:", 0x12345678, 4096 * 512);
 
@@ -132,11 +136,12 @@ public class PartitionTests : IDisposable
     [Fact]
     public void ExtendedPartitionAddsItsLogicalPartitionsAndNumberingGoesOn()
     {
-        const long extended = 6146048L * 512, second = extended + 1026048L * 512;
+        const long extended = 6146048L * 512, second = extended + 1026048L * 512, third = extended + 2052096L * 512;
         Wmi(@"\\.\PHYSICALDRIVE3|USB|Passport|G:");
         Disk(3, At(0, Table(0x12345678, new uint[] { 0x0B, 2048, 2048000 }, new uint[] { 0x0F, 6146048, 4096000 })),
-            At(extended, Table(0, new uint[] { 7, 2048, 1024000 }, new uint[] { 5, 1026048, 1002048 })),
-            At(second, Table(0, new uint[] { 0x0C, 2048, 1000000 })));
+            At(extended, Table(0, new uint[] { 7, 2048, 1024000 }, new uint[] { 5, 1026048, 1002048 })), At(extended + 2048 * 512, NtfsVolume),
+            At(second, Table(0, new uint[] { 0x0C, 2048, 1000000 }, new uint[] { 5, 2052096, 1002048 })),
+            At(third, Table(0, new uint[] { 7, 2048, 1000000 })), At(third + 2048 * 512, ExfatVolume));
         Mounted("I:", 0x12345678, extended + 2048 * 512);
 
         Assert.Equal(new[] {
@@ -160,7 +165,7 @@ public class PartitionTests : IDisposable
     public void WithNoMountedDevicesMbrPartitionsTakeTheWmiLetter()
     {
         Wmi(@"\\.\PHYSICALDRIVE3|USB|Passport|G:");
-        Disk(3, At(0, Table(0x12345678, new uint[] { 7, 2048, 4096000 }, new uint[] { 0x0B, 4098048, 2048000 })));
+        Disk(3, At(0, Table(0x12345678, new uint[] { 7, 2048, 4096000 }, new uint[] { 0x0B, 4098048, 2048000 })), At(2048 * 512, NtfsVolume));
 
         Assert.Equal(new[] { "Disk 3|G|NTFS Partition|1|1048064|2097152000|Passport", "Disk 3|G|FAT32 Partition|0|2098200576|1048576000|Passport" }, Populate());
         Assert.Empty(manager.driveletter);
