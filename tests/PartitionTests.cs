@@ -175,7 +175,7 @@ public class PartitionTests : IDisposable
     public void WmiManagerListsThroughTheManagerAndClearsUseWmi()
     {
         Wmi(@"\\.\PHYSICALDRIVE1|USB|NTFS Stick|E:");
-        Disk(1, At(0, BootSector("\xEB\x52\x90NTFS    ", 0x28, 2097152)));
+        Disk(1, At(0, NtfsVolume));
         var wmi = new WMIManager(Table());
 
         Assert.Equal(new[] { "Disk 1|E|NTFS Partition|1|0|1073742335|NTFS Stick" }, Rows(wmi.WMIRead()));
@@ -186,8 +186,8 @@ public class PartitionTests : IDisposable
     public void NonUsbDisksAndUsbDisksThatWontOpenAreSkipped()
     {
         Wmi(@"\\.\PHYSICALDRIVE0|IDE|Internal|C:", @"\\.\PHYSICALDRIVE2|USB|Lost Stick|K:", @"\\.\PHYSICALDRIVE57|USB|Far Stick|L:", @"\\.\PHYSICALDRIVE1|USB|NTFS Stick|E:");
-        Disk(0, At(0, BootSector("\xEB\x52\x90NTFS    ", 0x28, 2097152)));
-        Disk(1, At(0, BootSector("\xEB\x52\x90NTFS    ", 0x28, 2097152)));
+        Disk(0, At(0, NtfsVolume));
+        Disk(1, At(0, NtfsVolume));
 
         Assert.Equal(new[] { "Disk 1|E|NTFS Partition|1|0|1073742335|NTFS Stick" }, Populate());
         Assert.Equal(new[] { @"\\.\physicaldrive1" }, manager.MapDriveNametoNoPartiton.Keys.Cast<string>());
@@ -197,7 +197,7 @@ public class PartitionTests : IDisposable
     public void DisksAfterOneWithTwoLettersAreStillListed()
     {
         Wmi(@"\\.\PHYSICALDRIVE3|USB|Passport|G:,H:", @"\\.\PHYSICALDRIVE1|USB|NTFS Stick|E:");
-        Disk(1, At(0, BootSector("\xEB\x52\x90NTFS    ", 0x28, 2097152)));
+        Disk(1, At(0, NtfsVolume));
 
         Assert.Equal(new[] { "Disk 1|E|NTFS Partition|1|0|1073742335|NTFS Stick" }, Populate());
     }
