@@ -143,8 +143,8 @@ namespace PrinoVex.Recovery.NTFSPartition
         [SuppressMessage("Microsoft.Reliability", "CA2004:RemoveCallsToGCKeepAlive")]
         public DataTable PopulatePartitions(DataTable partitionTable)
         {
-            string s7 = "";
-            int count_s1 = 0;
+            string UsbDriveNumber = "";
+            int DiskNumber = 0;
             int HardDrivePartitionNumber = 0;
             var imagelist = new ImageList();
             string[] PhysicalDriveNumber = new string[50];
@@ -158,16 +158,16 @@ namespace PrinoVex.Recovery.NTFSPartition
             try
             {
                 // Only USB disks are listed; other disks are never opened here.
-                ManagementObjectSearcher searcher2 = new ManagementObjectSearcher("select * from Win32_DiskDrive where InterfaceType='USB'");
-                foreach (ManagementObject drive in searcher2.Get())
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_DiskDrive where InterfaceType='USB'");
+                foreach (ManagementObject drive in searcher.Get())
                 {
                     Model.Add(drive["Model"].ToString());
                     DeviceIDMapToModel[drive["DeviceID"]] = drive["Model"].ToString();
 
                     // Takes the digits after the last 'E' of a DeviceID such as
                     // \\.\PHYSICALDRIVE3, giving "3".
-                    s7 = drive["DeviceID"].ToString().Substring(drive["DeviceID"].ToString().LastIndexOf('E') + 1);
-                    NoUsbDrive.Add(s7);
+                    UsbDriveNumber = drive["DeviceID"].ToString().Substring(drive["DeviceID"].ToString().LastIndexOf('E') + 1);
+                    NoUsbDrive.Add(UsbDriveNumber);
 
                     foreach (ManagementObject partition in new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskDrive.DeviceID='"
                                              + drive["DeviceID"]
@@ -200,8 +200,8 @@ namespace PrinoVex.Recovery.NTFSPartition
                 string m_Model;
                 // The drive number doubles as the index into PhysicalDriveNumber, which holds 50
                 // slots, so a drive numbered 50 or above throws.
-                count_s1 = Convert.ToInt32(NoUsbDrive[count]);
-                m_Model = DeviceIDMapToModel[@"\\.\PHYSICALDRIVE" + count_s1].ToString();
+                DiskNumber = Convert.ToInt32(NoUsbDrive[count]);
+                m_Model = DeviceIDMapToModel[@"\\.\PHYSICALDRIVE" + DiskNumber].ToString();
                 // A disk with no lettered volume has no entry in letter_map; ":" gives it an empty
                 // letter once the colon is removed below.
                 if (letter_map[m_Model] == null)
@@ -209,14 +209,14 @@ namespace PrinoVex.Recovery.NTFSPartition
 
                 // Opened for read and write with read sharing and OPEN_EXISTING; an invalid handle
                 // skips reading but the handle is still passed to CloseHandle below.
-                Drive = NTFSPartitionManager.CreateFile(@"\\.\PhysicalDrive" + count_s1, 0xC0000000u, 1u, IntPtr.Zero, 3u, 0u, IntPtr.Zero);
+                Drive = NTFSPartitionManager.CreateFile(@"\\.\PhysicalDrive" + DiskNumber, 0xC0000000u, 1u, IntPtr.Zero, 3u, 0u, IntPtr.Zero);
                 if (Drive.ToInt32() != -1)
                 {
                     int BytesRead = 0;
                     byte[] bootstrap = new byte[512];
                     // Recorded only for drives that opened, so the MapDriveNametoNoPartiton entry
                     // below is added only for those.
-                    PhysicalDriveNumber[count_s1] = @"\\.\PhysicalDrive" + count_s1;
+                    PhysicalDriveNumber[DiskNumber] = @"\\.\PhysicalDrive" + DiskNumber;
                     // Partition numbers on each disk start at 1; after the loop the last assigned
                     // number is one less than this counter.
                     HardDrivePartitionNumber = 1;
@@ -262,7 +262,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                                 // Columns: disk, letter, type, size in whole GB, start offset,
                                 // byte size, model. This row stores the size plus 511 while the
                                 // FAT rows store the plain size.
-                                partitionTable.Rows.Add(new object[] { "Disk " + count_s1, label, "NTFS Partition", TotalSectors / 1073741824, 0, TotalSectors + 511, m_Model });
+                                partitionTable.Rows.Add(new object[] { "Disk " + DiskNumber, label, "NTFS Partition", TotalSectors / 1073741824, 0, TotalSectors + 511, m_Model });
                                 HardDrivePartitionNumber++;
                                 #endregion
                             }
@@ -280,7 +280,7 @@ namespace PrinoVex.Recovery.NTFSPartition
 
                                 label = letter_map[m_Model].ToString();
                                 label = label.Remove(label.LastIndexOf(':'));
-                                partitionTable.Rows.Add(new object[] { "Disk " + count_s1, label, "FAT32 Partition", TotalSector / 1073741824, (0).ToString(), TotalSector, m_Model });
+                                partitionTable.Rows.Add(new object[] { "Disk " + DiskNumber, label, "FAT32 Partition", TotalSector / 1073741824, (0).ToString(), TotalSector, m_Model });
                                 HardDrivePartitionNumber++;
 
                             }
@@ -296,7 +296,7 @@ namespace PrinoVex.Recovery.NTFSPartition
 
                                 label = letter_map[m_Model].ToString();
                                 label = label.Remove(label.LastIndexOf(':'));
-                                partitionTable.Rows.Add(new object[] { "Disk " + count_s1, label, "FAT32 Partition", TotalSector / 1073741824, (0).ToString(), TotalSector, m_Model });
+                                partitionTable.Rows.Add(new object[] { "Disk " + DiskNumber, label, "FAT32 Partition", TotalSector / 1073741824, (0).ToString(), TotalSector, m_Model });
                                 HardDrivePartitionNumber++;
 
                             }
@@ -382,13 +382,13 @@ namespace PrinoVex.Recovery.NTFSPartition
                                             {
                                                 namefoundviaregistry = letter_map[m_Model].ToString();
                                                 namefoundviaregistry = namefoundviaregistry.Remove(namefoundviaregistry.LastIndexOf(':'));
-                                                partitionTable.Rows.Add(new object[] { "Disk " + count_s1, namefoundviaregistry, "NTFS Partition", TotalSector / 1073741824, (SectorOffset - 0x200).ToString(), TotalSector, m_Model });
+                                                partitionTable.Rows.Add(new object[] { "Disk " + DiskNumber, namefoundviaregistry, "NTFS Partition", TotalSector / 1073741824, (SectorOffset - 0x200).ToString(), TotalSector, m_Model });
                                                 HardDrivePartitionNumber++;
                                             }
                                             else if (String.Compare(namefoundviaregistry, "USB Drive") != 0)
                                             {
                                                 HardDrivePartitionNumber++;
-                                                partitionTable.Rows.Add(new object[] { "Hard-Drive Disk " + count_s1, namefoundviaregistry, "NTFS Partition", TotalSector / 1073741824, (SectorOffset - 0x200).ToString(), TotalSector, m_Model });
+                                                partitionTable.Rows.Add(new object[] { "Hard-Drive Disk " + DiskNumber, namefoundviaregistry, "NTFS Partition", TotalSector / 1073741824, (SectorOffset - 0x200).ToString(), TotalSector, m_Model });
                                             }
                                         }
                                         else if (part.by_PartitionType == 0x0B || part.by_PartitionType == 0x0C)
@@ -398,12 +398,12 @@ namespace PrinoVex.Recovery.NTFSPartition
                                                 namefoundviaregistry = letter_map[m_Model].ToString();
                                                 namefoundviaregistry = namefoundviaregistry.Remove(namefoundviaregistry.LastIndexOf(':'));
                                                 HardDrivePartitionNumber++;
-                                                partitionTable.Rows.Add(new object[] { "Disk " + count_s1, namefoundviaregistry, "FAT32 Partition", TotalSector / 1073741824, (SectorOffset).ToString(), TotalSector, m_Model });
+                                                partitionTable.Rows.Add(new object[] { "Disk " + DiskNumber, namefoundviaregistry, "FAT32 Partition", TotalSector / 1073741824, (SectorOffset).ToString(), TotalSector, m_Model });
                                             }
                                             else if (String.Compare(namefoundviaregistry, "USB Drive") != 0)
                                             {
                                                 HardDrivePartitionNumber++;
-                                                partitionTable.Rows.Add(new object[] { "Hard-Drive Disk " + count_s1, namefoundviaregistry, "FAT32 Partition", TotalSector / 1073741824, (SectorOffset).ToString(), TotalSector, m_Model });
+                                                partitionTable.Rows.Add(new object[] { "Hard-Drive Disk " + DiskNumber, namefoundviaregistry, "FAT32 Partition", TotalSector / 1073741824, (SectorOffset).ToString(), TotalSector, m_Model });
                                             }
                                         }
                                         else if (part.by_PartitionType == 0x0F)
@@ -411,7 +411,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                                             ulong l_ulSectOffset = part.dwd_PartitionOffest;
                                             l_ulSectOffset *= 512;
 
-                                            var int_stat = addebr(partitionTable, Drive, PhysicalDriveNumber[count_s1], l_ulSectOffset - 512, l_ulSectOffset - 512, HardDrivePartitionNumber++, 0, volumenumber, l_ulSectOffset, count_s1, m_Model);
+                                            var int_stat = addebr(partitionTable, Drive, PhysicalDriveNumber[DiskNumber], l_ulSectOffset - 512, l_ulSectOffset - 512, HardDrivePartitionNumber++, 0, volumenumber, l_ulSectOffset, DiskNumber, m_Model);
                                             HardDrivePartitionNumber = int_stat;
                                         }
                                     }
@@ -424,8 +424,8 @@ namespace PrinoVex.Recovery.NTFSPartition
                 }
 
                 // Skips drives whose handle never opened and numbers past the 50 slots.
-                if (count_s1 < 50 && PhysicalDriveNumber[count_s1] != null)
-                    MapDriveNametoNoPartiton.Add(PhysicalDriveNumber[count_s1].ToLower(), (HardDrivePartitionNumber - 1).ToString());
+                if (DiskNumber < 50 && PhysicalDriveNumber[DiskNumber] != null)
+                    MapDriveNametoNoPartiton.Add(PhysicalDriveNumber[DiskNumber].ToLower(), (HardDrivePartitionNumber - 1).ToString());
 
                 NTFSPartitionManager.CloseHandle(Drive);
                 count++;
