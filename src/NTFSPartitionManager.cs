@@ -98,10 +98,7 @@ namespace PrinoVex.Recovery.NTFSPartition
         /// </summary>
         public void readRegistry()
         {
-            string str;
-
-            str = @"SYSTEM\MountedDevices";
-            RegistryKey TheRegistry = Registry.LocalMachine.OpenSubKey(str);
+            RegistryKey TheRegistry = Registry.LocalMachine.OpenSubKey(@"SYSTEM\MountedDevices");
 
             if (TheRegistry == null)
                 return;
@@ -411,8 +408,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                                             ulong l_ulSectOffset = part.dwd_PartitionOffest;
                                             l_ulSectOffset *= 512;
 
-                                            var int_stat = addebr(partitionTable, Drive, PhysicalDriveNumber[DiskNumber], l_ulSectOffset - 512, l_ulSectOffset - 512, HardDrivePartitionNumber++, 0, volumenumber, l_ulSectOffset, DiskNumber, m_Model);
-                                            HardDrivePartitionNumber = int_stat;
+                                            HardDrivePartitionNumber = addebr(partitionTable, Drive, PhysicalDriveNumber[DiskNumber], l_ulSectOffset - 512, l_ulSectOffset - 512, HardDrivePartitionNumber++, 0, volumenumber, l_ulSectOffset, DiskNumber, m_Model);
                                         }
                                     }
 
